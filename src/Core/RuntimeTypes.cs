@@ -17,7 +17,7 @@ public interface ITunnelRunner : IDisposable
     bool HasLocalProxy { get; }
     bool Start(string path);
     void Stop();
-    Task<TrafficSnapshot> GetTrafficAsync();
+    Task<TrafficSnapshot?> GetTrafficAsync();
 }
 
 /// <summary>

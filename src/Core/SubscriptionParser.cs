@@ -141,8 +141,8 @@ public static class SubscriptionParser
 
     private static JsonObject? Tls(Dictionary<string, string> q, string defaultSni, bool defaultOn = true)
     {
-        // No caller here passes defaultOn, so a link without a security parameter gets TLS. An
-        // empty "security=" turns it off.
+        // Without a security parameter vless gets no TLS (defaultOn: false), trojan and hysteria2
+        // get TLS. An empty "security=" turns it off.
         var security = q.GetValueOrDefault("security", defaultOn ? "tls" : "none");
         if (security is "none" or "") return null;
 
@@ -206,7 +206,7 @@ public static class SubscriptionParser
             ["uuid"] = uuid,
         };
         if (!string.IsNullOrWhiteSpace(q.GetValueOrDefault("flow"))) outbound["flow"] = q["flow"];
-        if (Tls(q, host) is { } tls) outbound["tls"] = tls;
+        if (Tls(q, host, defaultOn: false) is { } tls) outbound["tls"] = tls;
         if (Transport(q) is { } tr) outbound["transport"] = tr;
 
         return new ServerProfile { Name = name, Protocol = "VLESS", Host = host, Port = port, Outbound = outbound };
