@@ -65,9 +65,13 @@ public class ImportTests
 	{
 		var sip = One("ss://" + B64("aes-256-gcm:p:w") + "@ss.example:8388#SS");
 		var legacy = One("ss://" + B64("chacha20-ietf-poly1305:pw@old.example:8389") + "#OLD");
+		// Открытый userinfo в процентной кодировке и плагин в запросе после порта.
+		var plain = One("ss://2022-blake3-aes-128-gcm:a%2Bb%3D@p.example:8390/?plugin=obfs-local%3Bobfs%3Dhttp#P");
 		var fields = new[] { "type", "method", "password", "server", "server_port" };
 		Assert.Equal(["shadowsocks", "aes-256-gcm", "p:w", "ss.example", "8388"], fields.Select(p => At(sip, p)));
 		Assert.Equal(["shadowsocks", "chacha20-ietf-poly1305", "pw", "old.example", "8389"], fields.Select(p => At(legacy, p)));
+		Assert.Equal(["shadowsocks", "2022-blake3-aes-128-gcm", "a+b=", "p.example", "8390", "obfs-local", "obfs=http"],
+			fields.Append("plugin").Append("plugin_opts").Select(p => At(plain, p)));
 	}
 
 	[Fact]
@@ -85,9 +89,13 @@ public class ImportTests
 	{
 		var body = B64("trojan://pw@a.example:443#A\r\nsocks://x@b.example:1080\n# комментарий\nvless://без-собаки\nss://" + B64("aes-128-gcm:pw") + "@c.example:8388#C\nsocks://y@d.example:1");
 
-		var list = SubscriptionParser.Parse(body);
-		Assert.Equal(["A", "C"], list.Select(p => p.Name));
-		Assert.Equal(["socks"], SubscriptionParser.LastSkipped);
+		// Тело в base64 одной строкой и с переносами через 76 знаков, как у утилиты base64.
+		foreach (var text in new[] { body, string.Join('\n', body.Chunk(76).Select(c => new string(c))) })
+		{
+			var list = SubscriptionParser.Parse(text);
+			Assert.Equal(["A", "C"], list.Select(p => p.Name));
+			Assert.Equal(["socks"], SubscriptionParser.LastSkipped);
+		}
 	}
 
 	[Fact]

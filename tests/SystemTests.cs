@@ -42,6 +42,13 @@ public class KillSwitchTests
 		// Маркер прошлого запуска: до него исходящие уже блокировались.
 		File.WriteAllText(Marker, "Block");
 
+		// PowerShell не запустился: откат не удался, маркер остаётся для повтора.
+		var path = Environment.GetEnvironmentVariable("PATH");
+		Environment.SetEnvironmentVariable("PATH", TestEnv.Root);
+		try { Assert.False(KillSwitch.Disarm(out _)); }
+		finally { Environment.SetEnvironmentVariable("PATH", path); }
+		Assert.True(KillSwitch.IsArmed);
+
 		KillSwitch.CleanupStale();
 		Assert.False(KillSwitch.IsArmed);
 		Assert.Equal("Block", KillSwitch.QueryOutboundAction());

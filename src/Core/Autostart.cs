@@ -79,13 +79,16 @@ public static class Autostart
 			{
 				return false;
 			}
-			output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+			// Потоки читаются в фоне, чтобы зависший процесс не обходил таймаут.
+			var stdout = process.StandardOutput.ReadToEndAsync();
+			var stderr = process.StandardError.ReadToEndAsync();
 			if (!process.WaitForExit(30000))
 			{
 				try { process.Kill(true); } catch { }
 				output += "\nтаймаут планировщика";
 				return false;
 			}
+			output = stdout.Result + stderr.Result;
 			return process.ExitCode == 0;
 		}
 		catch (Exception ex)

@@ -78,7 +78,8 @@ public static class KillSwitch
 			return true;
 		}
 		error = output.Trim();
-		// Disarm removes the rules, restores the saved action and deletes the marker.
+		// Disarm removes the rules, restores the saved action and, once that succeeds, deletes the
+		// marker.
 		Disarm(out _);
 		return false;
 	}
@@ -106,8 +107,9 @@ public static class KillSwitch
 		if (!ok)
 		{
 			error = output.Trim();
+			// Маркер остаётся: IsArmed по-прежнему true, и CleanupStale повторит откат.
+			return false;
 		}
-		// The marker is deleted even when PowerShell failed, so IsArmed is false afterwards.
 		try { File.Delete(MarkerPath); } catch { }
 		return ok;
 	}
@@ -196,18 +198,21 @@ public static class KillSwitch
 			{
 				return false;
 			}
-			output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
-			// Success needs both the OK marker in the output and exit code 0.
-			var success = output.Contains("FENRONOR-OK");
-			// The markers are stripped, so output carries only the command's own text or the error
-			// message.
-			output = output.Replace("FENRONOR-OK", "").Replace("FENRONOR-ERR:", "");
+			// Потоки читаются в фоне, чтобы зависший процесс не обходил таймаут.
+			var stdout = process.StandardOutput.ReadToEndAsync();
+			var stderr = process.StandardError.ReadToEndAsync();
 			if (!process.WaitForExit(30000))
 			{
 				try { process.Kill(true); } catch { }
 				output += "\nтаймаут настройки брандмауэра";
 				return false;
 			}
+			output = stdout.Result + stderr.Result;
+			// Success needs both the OK marker in the output and exit code 0.
+			var success = output.Contains("FENRONOR-OK");
+			// The markers are stripped, so output carries only the command's own text or the error
+			// message.
+			output = output.Replace("FENRONOR-OK", "").Replace("FENRONOR-ERR:", "");
 			return process.ExitCode == 0 && success;
 		}
 		catch (Exception ex)

@@ -59,8 +59,9 @@ public static class SubscriptionParser
     {
         try
         {
-            // Maps the URL-safe alphabet onto the standard one so both encodings decode.
-            var t = s.Replace('-', '+').Replace('_', '/');
+            // Drops whitespace (a body wrapped over lines) and maps the URL-safe alphabet onto the
+            // standard one so both encodings decode.
+            var t = string.Concat(s.Split()).Replace('-', '+').Replace('_', '/');
             // Pads to a multiple of four. Length 10 gets two '=' because (4 - 10 % 4) % 4 = 2, and
             // length 8 gets none. A length of 4k+1 stays invalid and ends in null.
             t = t.PadRight(t.Length + (4 - t.Length % 4) % 4, '=');
@@ -301,7 +302,7 @@ public static class SubscriptionParser
         var scheme = uri.StartsWith("hy2://", StringComparison.OrdinalIgnoreCase) ? "hy2" : "hysteria2";
         var at = uri.IndexOf('@');
         // Without '@' this slice throws and the line is dropped.
-        var password = HttpUtility.UrlDecode(uri[(scheme.Length + 3)..at]);
+        var password = Uri.UnescapeDataString(uri[(scheme.Length + 3)..at]);
         var (host, port, q, name) = Split(uri, scheme);
 
         var o = new JsonObject
@@ -325,7 +326,7 @@ public static class SubscriptionParser
     private static ServerProfile ParseTrojan(string uri)
     {
         var at = uri.IndexOf('@');
-        var password = HttpUtility.UrlDecode(uri[9..at]);
+        var password = Uri.UnescapeDataString(uri[9..at]);
         var (host, port, q, name) = Split(uri, "trojan");
 
         var outbound = new JsonObject
@@ -403,8 +404,8 @@ public static class SubscriptionParser
         {
             // userinfo бывает и в base64, и открытым текстом
             var at = rest.IndexOf('@');
-            // Userinfo that does not decode is used as plain text.
-            var userPart = TryBase64(rest[..at]) ?? rest[..at];
+            // Userinfo that does not decode is used as plain, percent-encoded text.
+            var userPart = TryBase64(rest[..at]) ?? Uri.UnescapeDataString(rest[..at]);
             // The method ends at the first ':', so the password may contain colons. With no ':'
             // the slice throws and the line is dropped.
             var ci = userPart.IndexOf(':');
@@ -423,6 +424,11 @@ public static class SubscriptionParser
             rest = decoded[(at + 1)..];
         }
 
+        // После порта SIP002 допускает /?plugin=имя;опции.
+        var qi = rest.IndexOfAny(['/', '?']);
+        var plugin = qi < 0 ? "" : HttpUtility.ParseQueryString(rest[(qi + 1)..].TrimStart('?'))["plugin"] ?? "";
+        if (qi >= 0) rest = rest[..qi];
+
         // The last ':' separates the port, so IPv6 hosts keep their colons. A failed port parse
         // leaves 0.
         var pi = rest.LastIndexOf(':');
@@ -438,6 +444,12 @@ public static class SubscriptionParser
             ["method"] = method,
             ["password"] = password,
         };
+        if (plugin.Length > 0)
+        {
+            var semi = plugin.IndexOf(';');
+            outbound["plugin"] = semi < 0 ? plugin : plugin[..semi];
+            outbound["plugin_opts"] = semi < 0 ? "" : plugin[(semi + 1)..];
+        }
         return new ServerProfile { Name = name, Protocol = "Shadowsocks", Host = host, Port = port, Outbound = outbound };
     }
 }
