@@ -132,8 +132,8 @@ public sealed class AmneziaRunner : ITunnelRunner
 
 		try
 		{
-			var tstat = adapter.GetIPv4Statistics();
-			return Task.FromResult<TrafficSnapshot?>(new TrafficSnapshot(tstat.BytesReceived, tstat.BytesSent, 0));
+			var stats = adapter.GetIPv4Statistics();
+			return Task.FromResult<TrafficSnapshot?>(new TrafficSnapshot(stats.BytesReceived, stats.BytesSent, 0));
 		}
 		catch
 		{

@@ -74,8 +74,8 @@ public static class SubscriptionParser
     {
         // A line without "://" makes this slice throw, which Parse catches. The scheme compares
         // case-insensitively.
-        var body = uri[..uri.IndexOf("://", StringComparison.Ordinal)].ToLowerInvariant();
-        return body switch
+        var scheme = uri[..uri.IndexOf("://", StringComparison.Ordinal)].ToLowerInvariant();
+        return scheme switch
         {
             "vless" => ParseVless(uri),
             "vmess" => ParseVmess(uri),
