@@ -15,9 +15,9 @@ public static class AmneziaConfig
 	{
 		var dir = Path.Combine(Path.GetTempPath(), "VelraRel");
 		Directory.CreateDirectory(dir);
-		// The file name is fixed, so each call overwrites the previous config. It matches
+		// The file name is fixed, so each call overwrites the previous config. It is named after
 		// AmneziaRunner.AdapterName.
-		var path = Path.Combine(dir, "FenronorAWG.conf");
+		var path = Path.Combine(dir, AmneziaRunner.AdapterName + ".conf");
 		// UTF8Encoding(false) writes the file without a byte-order mark.
 		File.WriteAllText(path, NormalizeMtu(conf), new UTF8Encoding(false));
 		return path;

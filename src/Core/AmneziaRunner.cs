@@ -16,8 +16,7 @@ public sealed class AmneziaRunner : ITunnelRunner
 	public const string AdapterName = "FenronorAWG";
 	/// <summary>
 	/// The service name is "AmneziaWGTunnel$" plus the adapter name, and sc.exe looks the service
-	/// up by it. AmneziaConfig writes the config as FenronorAWG.conf, which matches AdapterName, so
-	/// keep the two in step.
+	/// up by it. AmneziaConfig names the config file after AdapterName.
 	/// </summary>
 	private const string ServiceName = "AmneziaWGTunnel$" + AdapterName;
 

@@ -138,7 +138,7 @@ public static class KillSwitch
 			using var handler = new HttpClientHandler { UseProxy = viaProxy };
 			if (viaProxy)
 			{
-				handler.Proxy = new WebProxy($"http://127.0.0.1:{2080}");
+				handler.Proxy = new WebProxy($"http://127.0.0.1:{SingBoxConfig.ProxyPort}");
 			}
 			using var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(6) };
 			// Any non-empty body counts as alive. A timeout after 6 s or any exception gives
