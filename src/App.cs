@@ -1,35 +1,6 @@
-using System;
-using System.Collections.Concurrent;
-using System.Diagnostics.CodeAnalysis;
-using System.Linq;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Threading;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Controls.Primitives;
-using Brushes = System.Windows.Media.Brushes;
-using Button = System.Windows.Controls.Button;
-using ButtonBase = System.Windows.Controls.Primitives.ButtonBase;
-using CheckBox = System.Windows.Controls.CheckBox;
-using ComboBox = System.Windows.Controls.ComboBox;
-using ComboBoxItem = System.Windows.Controls.ComboBoxItem;
-using FlowDirection = System.Windows.FlowDirection;
-using KeyEventArgs = System.Windows.Input.KeyEventArgs;
-using Key = System.Windows.Input.Key;
-using MessageBox = System.Windows.MessageBox;
-using MessageBoxButton = System.Windows.MessageBoxButton;
-using MessageBoxImage = System.Windows.MessageBoxImage;
-using NotifyIcon = System.Windows.Forms.NotifyIcon;
-using System.Drawing;
-using System.Windows.Forms;
-using Orientation = System.Windows.Controls.Orientation;
-using Panel = System.Windows.Controls.Panel;
-using FontFamily = System.Windows.Media.FontFamily;
-using SystemIcons = System.Drawing.SystemIcons;
-using TextDecorations = System.Windows.TextDecorations;
+
 namespace VelraRel;
 
 public partial class App : System.Windows.Application
@@ -37,11 +8,11 @@ public partial class App : System.Windows.Application
     private const string MutexId = "Local\\VelraRel.SingleInstance";
     private const string EventId = "Local\\VelraRel.Activate";
 
-    private static System.Threading.Mutex _instance;
-    private System.Threading.EventWaitHandle _activate;
+    private static Mutex? _instance;
+    private EventWaitHandle? _activate;
     private volatile bool _stopWatching;
 
-    protected override void OnStartup(System.Windows.StartupEventArgs e)
+    protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
 
@@ -50,7 +21,7 @@ public partial class App : System.Windows.Application
             // Created before the instance check so a second launch opens the same named event and
             // can signal it. AutoReset wakes one wait per Set. If creation fails, the field stays
             // null, the second copy quits without signalling and no watcher runs.
-            _activate = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, EventId);
+            _activate = new EventWaitHandle(false, EventResetMode.AutoReset, EventId);
         }
         catch
         {
@@ -75,8 +46,7 @@ public partial class App : System.Windows.Application
 
         // Запуск с `--minimized` (например, автозапуск) — окно остаётся
         // скрытым и сразу уходит в трей.
-        if (System.Linq.Enumerable.Any(System.Environment.GetCommandLineArgs(),
-            a => a == "--minimized"))
+        if (Environment.GetCommandLineArgs().Contains("--minimized"))
             w.StartHidden = true;
 
         w.Show();
@@ -92,11 +62,11 @@ public partial class App : System.Windows.Application
             // Asks for initial ownership. When createdNew is false another process holds it, so
             // only the handle is dropped. Four tries with 700 ms pauses block startup for up to
             // 2.8 s.
-            var mutex = new System.Threading.Mutex(true, MutexId, out var createdNew);
+            var mutex = new Mutex(true, MutexId, out var createdNew);
             if (createdNew) { _instance = mutex; return true; }
 
             mutex.Dispose();
-            System.Threading.Thread.Sleep(700);
+            Thread.Sleep(700);
         }
         return false;
     }
@@ -119,7 +89,7 @@ public partial class App : System.Windows.Application
         if (_activate == null) return;
 
         var evt = _activate;
-        var t = new System.Threading.Thread(() =>
+        var t = new Thread(() =>
         {
             while (!_stopWatching)
             {
@@ -132,7 +102,7 @@ public partial class App : System.Windows.Application
                 if (!signaled || _stopWatching) continue;
                 // RestoreFromTray runs on the UI thread. BeginInvoke keeps the watcher from
                 // waiting on it.
-                try { Dispatcher.BeginInvoke((System.Action)window.RestoreFromTray); }
+                try { Dispatcher.BeginInvoke(window.RestoreFromTray); }
                 catch { break; }
             }
         })
@@ -140,7 +110,7 @@ public partial class App : System.Windows.Application
         t.Start();
     }
 
-    protected override void OnExit(System.Windows.ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         _stopWatching = true;
         ReleaseInstanceLock();
