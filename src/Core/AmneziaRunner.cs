@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.NetworkInformation;
 using System.Text;
-using System.Windows;
 
 namespace VelraRel.Core;
 
